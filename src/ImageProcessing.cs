@@ -961,9 +961,8 @@ namespace AutoRegistration
             double b = Reference_Markers[0].Y - a * Reference_Markers[0].X;
 
             double c = (double)(Reference_Markers[3].Y - Reference_Markers[2].Y) / (double)(Reference_Markers[3].X - Reference_Markers[2].X);
-            // d is the intercept of the lower line. It is computed with slope a, as in the
-            // selected-marker pass below.
-            double d = Reference_Markers[3].Y - a * Reference_Markers[3].X;
+            // d is the intercept of the lower line, computed with its own slope c.
+            double d = Reference_Markers[3].Y - c * Reference_Markers[3].X;
 
             // Linear equation of the upper line
             // y = a * x + b
@@ -988,7 +987,7 @@ namespace AutoRegistration
             b = Selected_Markers[0].Y - a * Selected_Markers[0].X;
 
             c = (double)(Selected_Markers[3].Y - Selected_Markers[2].Y) / (double)(Selected_Markers[3].X - Selected_Markers[2].X);
-            d = Selected_Markers[3].Y - a * Selected_Markers[3].X;
+            d = Selected_Markers[3].Y - c * Selected_Markers[3].X;
 
             // Position 1
             Corner_Positions[0].Y = (int)(b - upperylengthratio * (d - b) + 0.5);
