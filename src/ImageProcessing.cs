@@ -923,10 +923,10 @@ namespace AutoRegistration
                 // converted only once, because this loop changes Markers in place.
                 Markers[i].Y *= diminish;
 
-                // The crop is centred on the coarse position. A marker closer than crop_size / 2
-                // to the image edge gives a crop outside the bitmap.
-                left_top_x = Markers[i].X - crop_size / 2;
-                left_top_y = Markers[i].Y - crop_size / 2;
+                // The crop is centred on the coarse position, and moved inside the bitmap where a
+                // marker lies closer than crop_size / 2 to the image edge.
+                left_top_x = Math.Max(0, Math.Min(Markers[i].X - crop_size / 2, Input_Bitmap.Width - crop_size));
+                left_top_y = Math.Max(0, Math.Min(Markers[i].Y - crop_size / 2, Input_Bitmap.Height - crop_size));
 
                 CropArray(Input_Bitmap, cropped_original_array, crop_size, left_top_x, left_top_y);
 

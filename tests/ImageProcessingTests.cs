@@ -169,11 +169,14 @@ namespace AutoRegistration.Tests
             Assert.False(processing.IsItValidMarker(edges, 20, 20, 15, 10, 100, 6));
         }
 
-        // Job 7: four white circles on a dark ground, found in the order of the quarters
-        [Fact]
-        public void IdentifyMarkerPositions_FindsFourCircles()
+        // Job 7: four white circles on a dark ground, found in the order of the quarters;
+        // the second case puts the first circle nearer the corner than half the 96-pixel crop
+        [Theory]
+        [InlineData(120, 100)]
+        [InlineData(40, 30)]
+        public void IdentifyMarkerPositions_FindsFourCircles(int first_x, int first_y)
         {
-            Point[] centres = { new Point(120, 100), new Point(520, 110), new Point(510, 380), new Point(130, 370) };
+            Point[] centres = { new Point(first_x, first_y), new Point(520, 110), new Point(510, 380), new Point(130, 370) };
             Bitmap bitmap = new Bitmap(640, 480, PixelFormat.Format24bppRgb);
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
