@@ -179,9 +179,9 @@ namespace AutoRegistration
                     // Normalize the value to [0 - 255]
                     double val = Input_Array[col + row * width];
                     val *= multiplier;
-                    // Values above 255 are clamped. The cast truncates toward zero rather than
-                    // rounding.
-                    int val_int = val > 255 ? 255 : (int)val;
+                    // Values above 255 are clamped, and negative values, or NaN where max is 0,
+                    // give 0. The cast truncates toward zero rather than rounding.
+                    int val_int = val > 255 ? 255 : val > 0 ? (int)val : 0;
                     bitmap.SetPixel(col, row, Color.FromArgb(val_int, val_int, val_int)); // Set the pixel to the normalized value, in the range 0-255
                 }
             }

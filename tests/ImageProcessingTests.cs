@@ -82,6 +82,11 @@ namespace AutoRegistration.Tests
             Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(0, 1).ToArgb());
             Assert.Equal(Color.FromArgb(127, 127, 127).ToArgb(), bitmap.GetPixel(1, 1).ToArgb());
             Assert.Null(processing.CreateBitmapFromArray(null, 2, 2));
+
+            // No positive value: nothing to scale, and negative values are black
+            bitmap = processing.CreateBitmapFromArray(new double[] { 0, -10, 0, 0 }, 2, 2);
+            Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
         }
 
         // Job 4: the mean spreads an impulse, the median removes it from a ramp; borders keep their values
