@@ -290,7 +290,8 @@ namespace AutoRegistration
             }
 
             // We scale the edge values (against saturation limit) and apply multiplier
-            double multiplier2 = 255 / max;
+            // Without any edge max is 0, and the output is all 0.
+            double multiplier2 = max > 0 ? 255 / max : 0;
 
             // With multiplier 2, edges at half the maximum or stronger all clamp to 255. This
             // raises the contrast of weak edges.
