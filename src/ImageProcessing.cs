@@ -723,6 +723,9 @@ namespace AutoRegistration
             byte[] searching_bytes = new byte[num_total];
             Marshal.Copy(scan0, searching_bytes, 0, num_total);
 
+            // Release the lock
+            input_bmp.UnlockBits(bd);
+
             // It will be needed to average neighbouring color bytes in case of color images
             // So each element of the cropped array will be an average color: a grayscale
             // 'numBitsPerPixel' is the number of bytes referring to each pixel
@@ -759,9 +762,6 @@ namespace AutoRegistration
                     array[col + row * crop_size] = average_value / divisor;
                 }
             }
-
-            // Release the lock
-            input_bmp.UnlockBits(bd);
 
             return true;
         }
