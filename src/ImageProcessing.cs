@@ -547,8 +547,8 @@ namespace AutoRegistration
                 while (angle < 360.0)
                 {
                     double rangle = angle * 2.0 * pi / 360.0;
-                    double xvalue = (double)radius * Math.Cos(rangle);
-                    double yvalue = (double)radius * Math.Sin(rangle);
+                    double xvalue = radius * Math.Cos(rangle);
+                    double yvalue = radius * Math.Sin(rangle);
                     // Adding 0.5 and then truncating rounds half up only for positive values.
                     // Negative values are pushed toward zero.
                     int xround = (int)(xvalue + 0.5);
@@ -622,7 +622,7 @@ namespace AutoRegistration
                     {
                         // The score is divided by the radius because the number of circumference
                         // points grows with it. Without this, larger radii would always win.
-                        double score_candidate = score_array[col + row * width] / (double)radius;
+                        double score_candidate = score_array[col + row * width] / radius;
                         // Keep the largest score, so that we will identify the position of the candidate circle
                         if (score_candidate > scores[0])
                         {
@@ -643,7 +643,7 @@ namespace AutoRegistration
                 {
                     for (int col = width / 2; col < width; col++)
                     {
-                        double score_candidate = score_array[col + row * width] / (double)radius;
+                        double score_candidate = score_array[col + row * width] / radius;
 
                         if (score_candidate > scores[1])
                         {
@@ -663,7 +663,7 @@ namespace AutoRegistration
                 {
                     for (int col = width / 2; col < width; col++)
                     {
-                        double score_candidate = score_array[col + row * width] / (double)radius;
+                        double score_candidate = score_array[col + row * width] / radius;
 
                         if (score_candidate > scores[2])
                         {
@@ -681,7 +681,7 @@ namespace AutoRegistration
                 {
                     for (int col = 0; col < width / 2; col++)
                     {
-                        double score_candidate = score_array[col + row * width] / (double)radius;
+                        double score_candidate = score_array[col + row * width] / radius;
 
                         if (score_candidate > scores[3])
                         {
@@ -799,8 +799,8 @@ namespace AutoRegistration
                 while (angle < 360.0)
                 {
                     double rangle = angle * 2.0 * pi / 360.0;
-                    double xvalue = (double)radius * Math.Cos(rangle);
-                    double yvalue = (double)radius * Math.Sin(rangle);
+                    double xvalue = radius * Math.Cos(rangle);
+                    double yvalue = radius * Math.Sin(rangle);
                     int xround = (int)(xvalue + 0.5);
                     int yround = (int)(yvalue + 0.5);
 
@@ -829,7 +829,7 @@ namespace AutoRegistration
                 // of candidate circle)
                 for (int i = 0; i < num; i++)
                 {
-                    score_array[i] = (ushort)0;
+                    score_array[i] = 0;
                 }
 
                 for (int row = 0; row < crop_size; row++)
@@ -958,10 +958,10 @@ namespace AutoRegistration
         public void GetCornerPositions(int width, int height, Point[] Reference_Markers, Point[] Selected_Markers, Point[] Corner_Positions)
         {
             // Lines through markers 1 and 2 and through markers 4 and 3
-            double a = (double)(Reference_Markers[0].Y - Reference_Markers[1].Y) / (double)(Reference_Markers[0].X - Reference_Markers[1].X);
+            double a = (double)(Reference_Markers[0].Y - Reference_Markers[1].Y) / (Reference_Markers[0].X - Reference_Markers[1].X);
             double b = Reference_Markers[0].Y - a * Reference_Markers[0].X;
 
-            double c = (double)(Reference_Markers[3].Y - Reference_Markers[2].Y) / (double)(Reference_Markers[3].X - Reference_Markers[2].X);
+            double c = (double)(Reference_Markers[3].Y - Reference_Markers[2].Y) / (Reference_Markers[3].X - Reference_Markers[2].X);
             // d is the intercept of the lower line, computed with its own slope c.
             double d = Reference_Markers[3].Y - c * Reference_Markers[3].X;
 
@@ -984,10 +984,10 @@ namespace AutoRegistration
             double lowerylengthratio = (height - d) / (d - b);
 
             // Now in the selected marker coordinates
-            a = (double)(Selected_Markers[0].Y - Selected_Markers[1].Y) / (double)(Selected_Markers[0].X - Selected_Markers[1].X);
+            a = (double)(Selected_Markers[0].Y - Selected_Markers[1].Y) / (Selected_Markers[0].X - Selected_Markers[1].X);
             b = Selected_Markers[0].Y - a * Selected_Markers[0].X;
 
-            c = (double)(Selected_Markers[3].Y - Selected_Markers[2].Y) / (double)(Selected_Markers[3].X - Selected_Markers[2].X);
+            c = (double)(Selected_Markers[3].Y - Selected_Markers[2].Y) / (Selected_Markers[3].X - Selected_Markers[2].X);
             d = Selected_Markers[3].Y - c * Selected_Markers[3].X;
 
             // Position 1
@@ -1002,10 +1002,10 @@ namespace AutoRegistration
             Corner_Positions[3].Y = (int)(d + lowerylengthratio * (d - b) + 0.5);
 
             // Do the sime procedure with x and y coordinates exchanged -- in a similar way we could think of the tilted pattern in which the coordinates are x,y exchanged.
-            double anew = (double)(Reference_Markers[0].X - Reference_Markers[3].X) / (double)(Reference_Markers[0].Y - Reference_Markers[3].Y);
+            double anew = (double)(Reference_Markers[0].X - Reference_Markers[3].X) / (Reference_Markers[0].Y - Reference_Markers[3].Y);
             double cnew = Reference_Markers[0].X - anew * Reference_Markers[0].Y;
 
-            double bnew = (double)(Reference_Markers[1].X - Reference_Markers[2].X) / (double)(Reference_Markers[1].Y - Reference_Markers[2].Y);
+            double bnew = (double)(Reference_Markers[1].X - Reference_Markers[2].X) / (Reference_Markers[1].Y - Reference_Markers[2].Y);
             double dnew = Reference_Markers[1].X - bnew * Reference_Markers[1].Y;
 
             // Linear equation of the left line
@@ -1025,10 +1025,10 @@ namespace AutoRegistration
 
             // Now the same for the selected markers
             // 'anew' corresponds to the left line, 'bnew' corresponds to the right line
-            anew = (double)(Selected_Markers[0].X - Selected_Markers[3].X) / (double)(Selected_Markers[0].Y - Selected_Markers[3].Y);
+            anew = (double)(Selected_Markers[0].X - Selected_Markers[3].X) / (Selected_Markers[0].Y - Selected_Markers[3].Y);
             cnew = Selected_Markers[0].X - anew * Selected_Markers[0].Y;
 
-            bnew = (double)(Selected_Markers[1].X - Selected_Markers[2].X) / (double)(Selected_Markers[1].Y - Selected_Markers[2].Y);
+            bnew = (double)(Selected_Markers[1].X - Selected_Markers[2].X) / (Selected_Markers[1].Y - Selected_Markers[2].Y);
             dnew = Selected_Markers[1].X - bnew * Selected_Markers[1].Y;
 
             // Flipping of x and y coordinates
@@ -1093,10 +1093,10 @@ namespace AutoRegistration
             double y12 = Corner_Positions[1].Y;
             // These are per-row steps along the left edge (0 to 3) and right edge (1 to 2). For
             // example, going from y 10 to y 510 over 250 output rows gives 2 per row.
-            double dxy11Incrementleftright = (double)(Corner_Positions[3].X - Corner_Positions[0].X) / (double)Output_Bitmap.Height;
-            double dyy11Incrementleftright = (double)(Corner_Positions[3].Y - Corner_Positions[0].Y) / (double)Output_Bitmap.Height;
-            double dxy12Incrementleftright = (double)(Corner_Positions[2].X - Corner_Positions[1].X) / (double)Output_Bitmap.Height;
-            double dyy12Incrementleftright = (double)(Corner_Positions[2].Y - Corner_Positions[1].Y) / (double)Output_Bitmap.Height;
+            double dxy11Incrementleftright = (double)(Corner_Positions[3].X - Corner_Positions[0].X) / Output_Bitmap.Height;
+            double dyy11Incrementleftright = (double)(Corner_Positions[3].Y - Corner_Positions[0].Y) / Output_Bitmap.Height;
+            double dxy12Incrementleftright = (double)(Corner_Positions[2].X - Corner_Positions[1].X) / Output_Bitmap.Height;
+            double dyy12Incrementleftright = (double)(Corner_Positions[2].Y - Corner_Positions[1].Y) / Output_Bitmap.Height;
 
             double xx11 = x11; double yy11 = y11;
             double xx12 = x12; double yy12 = y12;
@@ -1134,9 +1134,9 @@ namespace AutoRegistration
                         i2 = (int)(xx01 + 1.0); j2 = (int)(yy01 + 1.0);
                         // A1 and A3 are the fractional offsets. For example, x = 10.25 weights
                         // pixel 10 by 0.75 and pixel 11 by 0.25.
-                        A1 = xx01 - (double)i1;
+                        A1 = xx01 - i1;
                         A2 = 1.0 - A1;
-                        A3 = yy01 - (double)j1;
+                        A3 = yy01 - j1;
                         A4 = 1.0 - A3;
                         // Only the first byte of each pixel (blue in 24/32-bit formats) is
                         // sampled, and the result is written to all three output bytes as gray.
