@@ -487,11 +487,11 @@ namespace AutoRegistration
             // below then gives infinity or NaN, and the comparison returns true.
             double num = (i2 - i1) * (j2 - j1);
 
-            for (int col = j1; col < j2; col++)
+            for (int row = j1; row < j2; row++)
             {
-                for (int row = i1; row < i2; row++)
+                for (int col = i1; col < i2; col++)
                 {
-                    sum += Edge_Array[row + col * width];
+                    sum += Edge_Array[col + row * width];
                 }
             }
 
@@ -707,18 +707,18 @@ namespace AutoRegistration
             bool validParameters = input_bmp != null && input_bmp.Width != 0 && input_bmp.Height != 0 && array != null && crop_size != 0;
             if (!validParameters) return false;
 
-            int numBitsPerPixel = 0;
-            if (input_bmp.PixelFormat == PixelFormat.Format8bppIndexed) numBitsPerPixel = 1;
-            else if (input_bmp.PixelFormat == PixelFormat.Format24bppRgb) numBitsPerPixel = 3;
+            int numBytesPerPixel = 0;
+            if (input_bmp.PixelFormat == PixelFormat.Format8bppIndexed) numBytesPerPixel = 1;
+            else if (input_bmp.PixelFormat == PixelFormat.Format24bppRgb) numBytesPerPixel = 3;
             else if (input_bmp.PixelFormat == PixelFormat.Format32bppRgb ||
-                input_bmp.PixelFormat == PixelFormat.Format32bppArgb) numBitsPerPixel = 4;
+                input_bmp.PixelFormat == PixelFormat.Format32bppArgb) numBytesPerPixel = 4;
             else return false;
 
             // Now we extract the bytes from the input bitmap
             Rectangle rect = new Rectangle(0, 0, input_bmp.Width, input_bmp.Height);
             BitmapData bd = input_bmp.LockBits(rect, ImageLockMode.ReadOnly, input_bmp.PixelFormat);
             IntPtr scan0 = bd.Scan0;
-            int stride = (bd.Width * numBitsPerPixel + 3) / 4 * 4;
+            int stride = (bd.Width * numBytesPerPixel + 3) / 4 * 4;
             int num_total = stride * bd.Height;
             byte[] searching_bytes = new byte[num_total];
             Marshal.Copy(scan0, searching_bytes, 0, num_total);
@@ -728,12 +728,12 @@ namespace AutoRegistration
 
             // It will be needed to average neighbouring color bytes in case of color images
             // So each element of the cropped array will be an average color: a grayscale
-            // 'numBitsPerPixel' is the number of bytes referring to each pixel
+            // 'numBytesPerPixel' is the number of bytes referring to each pixel
             // e.g. for 8-bit image, it is 1 
             // for 24-bit image, it is 3, because the 3 bytes are blue (Here, 'blue' refers to min significant
             // red green are the next two bytes
             // For 32-bit images, it is 4, the fourth byte is negleted in our application
-            float divisor = numBitsPerPixel == 1 ? 1.0F : 3.0F;
+            float divisor = numBytesPerPixel == 1 ? 1.0F : 3.0F;
 
             // Lets create the output image
             for (int row = 0; row < crop_size; row++)
@@ -743,7 +743,7 @@ namespace AutoRegistration
 
                     double average_value = 0;
 
-                    switch (numBitsPerPixel)
+                    switch (numBytesPerPixel)
                     {
                         case 1: // In grayscale, because each pixel represented by a single byte, this is simple
                             average_value = searching_bytes[col + left_top_x + (row + left_top_y) * stride];
@@ -751,9 +751,9 @@ namespace AutoRegistration
 
                         case 3: // For rgb: we average the three neighbouring bytes
                         case 4:
-                            average_value += searching_bytes[numBitsPerPixel * (col + left_top_x) + (row + left_top_y) * stride];
-                            average_value += searching_bytes[numBitsPerPixel * (col + left_top_x) + 1 + (row + left_top_y) * stride];
-                            average_value += searching_bytes[numBitsPerPixel * (col + left_top_x) + 2 + (row + left_top_y) * stride];
+                            average_value += searching_bytes[numBytesPerPixel * (col + left_top_x) + (row + left_top_y) * stride];
+                            average_value += searching_bytes[numBytesPerPixel * (col + left_top_x) + 1 + (row + left_top_y) * stride];
+                            average_value += searching_bytes[numBytesPerPixel * (col + left_top_x) + 2 + (row + left_top_y) * stride];
                             break;
                         default: break;
                     }
