@@ -555,7 +555,7 @@ namespace AutoRegistration
                     int yround = (int)(yvalue + 0.5);
 
                     // Lines above indicate how relative (from the center) coordinates ar erounded
-                    bool good1 = true;
+                    bool new_point = true;
 
                     // Only a repeat of the immediately preceding point is dropped. Repeats that
                     // are not next to each other are still kept.
@@ -563,11 +563,11 @@ namespace AutoRegistration
                     {
                         if (offsets[2 * (num_offsets_found - 1)] == xround && offsets[2 * (num_offsets_found - 1) + 1] == yround)
                         {
-                            good1 = false;
+                            new_point = false;
                         }
                     }
 
-                    if (good1)
+                    if (new_point)
                     {
                         offsets[2 * num_offsets_found] = xround;
                         offsets[2 * num_offsets_found + 1] = yround;
@@ -805,17 +805,17 @@ namespace AutoRegistration
                     int yround = (int)(yvalue + 0.5);
 
                     // Lines above indicate how relative (from the center) coordinates ar erounded
-                    bool good1 = true;
+                    bool new_point = true;
 
                     if (num_offsets_found > 0)
                     {
                         if (offsets[2 * (num_offsets_found - 1)] == xround && offsets[2 * (num_offsets_found - 1) + 1] == yround)
                         {
-                            good1 = false;
+                            new_point = false;
                         }
                     }
 
-                    if (good1)
+                    if (new_point)
                     {
                         offsets[2 * num_offsets_found] = xround;
                         offsets[2 * num_offsets_found + 1] = yround;
