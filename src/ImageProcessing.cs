@@ -499,7 +499,7 @@ namespace AutoRegistration
 
             // A circle centre should sit in a flat interior. A high mean edge means the point lies
             // on a textured area.
-            return sum > ratio * score ? false : true;
+            return !(sum > ratio * score);
         }
 
         // Locate the positions of the 4 circular markers in the image that are likely to
@@ -943,8 +943,6 @@ namespace AutoRegistration
                 // full-image coordinates.
                 GetAdjustedCircularMarker(cropped_Edge_Array, left_top_x, left_top_y, crop_size, Min_Diameter, Max_Diameter, i, Markers);
             }
-
-            return;
         }
 
         // 'Reference_Markers' are the positions of the grid in the reference, where we want to adjust our bidirectional pattern later.
@@ -952,7 +950,7 @@ namespace AutoRegistration
         // The extension function to this geometric transformation is that:
         //       'Corner_Positions' gives the new positions of the 'width' x 'height' pixels, where neighbouring pixels are events at subsequent offsets of
         // the vector connecting the two markers
-        // Markers are always in the order of yy:
+        // Markers are always in this order:
         // 1 2
         // 4 3
         public void GetCornerPositions(int width, int height, Point[] Reference_Markers, Point[] Selected_Markers, Point[] Corner_Positions)
